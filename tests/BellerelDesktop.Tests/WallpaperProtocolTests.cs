@@ -94,6 +94,9 @@ public sealed class WallpaperProtocolTests
         Assert.Equal("#32769", placed.GetProperty("parent").GetString());
         Assert.Equal("WorkerW", placed.GetProperty("owner").GetString());
         Assert.Equal("WorkerW", placed.GetProperty("next").GetString());
+        host.Window("900 600 200 150");
+        WineHost.Input("mousemove 1000 675 click 1");
+        log.Drain();
         Assert.True(program.Send("""{"id":3,"op":"focus-widget"}""").GetProperty("ok").GetBoolean());
         Assert.Equal("focus", log.Json().GetProperty("event").GetString());
     }

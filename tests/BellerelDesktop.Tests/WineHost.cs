@@ -127,6 +127,15 @@ internal sealed class Channel(Process process)
 
     internal JsonElement Json(int milliseconds = 30_000) => JsonDocument.Parse(ReadLine(milliseconds)!).RootElement;
 
+    /// <summary>Skips what the process printed so far, until it stays silent for a second.</summary>
+    internal List<string> Drain()
+    {
+        var lines = new List<string>();
+        try { while (ReadLine(1000) is { } line) lines.Add(line); }
+        catch (TimeoutException) { }
+        return lines;
+    }
+
     internal void Close()
     {
         process.Kill(true);
