@@ -24,7 +24,8 @@ out=$root/artifacts
 
 if [ ! -f "$WINEPREFIX/.windows-$windows" ]; then
   # Wine's virtual desktop, or input never reaches the program's low-level hooks.
-  wine reg add 'HKCU\Software\Wine\Explorer' /v Desktop /d Default /f >/dev/null 2>&1
+  # The first start fills the prefix; Wine Mono and Gecko aren't needed, so it doesn't offer them.
+  WINEDLLOVERRIDES='mscoree,mshtml=' wine reg add 'HKCU\Software\Wine\Explorer' /v Desktop /d Default /f >/dev/null 2>&1
   wine reg add 'HKCU\Software\Wine\Explorer\Desktops' /v Default /d 1280x800 /f >/dev/null
   if [ "$windows" = 10 ]; then
     wine reg add 'HKCU\Software\Wine' /v Version /d win10 /f >/dev/null

@@ -65,6 +65,7 @@ public sealed class DragAndRecycleBinTests
     {
         using var host = new WineHost(shell: null);
         var trash = Path.Combine(WineHost.Home, ".local", "share", "Trash");
+        if (Directory.Exists(trash)) Directory.Delete(trash, true);
         Directory.CreateDirectory(Path.Combine(trash, "info"));
         Directory.CreateDirectory(Path.Combine(trash, "files"));
         foreach (var (name, size) in new[] { ("first.txt", 5), ("second.txt", 7) })
