@@ -13,7 +13,7 @@ internal static class Win32
         SWP_NOACTIVATE = 0x0010, SWP_FRAMECHANGED = 0x0020, SWP_SHOWWINDOW = 0x0040;
     internal const uint RDW_INVALIDATE = 0x0001, RDW_ALLCHILDREN = 0x0080, RDW_UPDATENOW = 0x0100;
     internal const uint LWA_ALPHA = 0x2;
-    internal const long WS_DISABLED = 0x08000000, WS_POPUP = 0x80000000;
+    internal const long WS_DISABLED = 0x08000000;
     internal const long WS_EX_TOOLWINDOW = 0x80, WS_EX_TRANSPARENT = 0x20, WS_EX_LAYERED = 0x80000,
         WS_EX_NOACTIVATE = 0x08000000;
     internal const uint DWMWA_WINDOW_CORNER_PREFERENCE = 33, DWMWA_BORDER_COLOR = 34, DWMWCP_DONOTROUND = 1;
@@ -33,7 +33,6 @@ internal static class Win32
 
     internal delegate bool EnumWindowsProc(nint hwnd, nint lParam);
     internal delegate nint HookProc(int code, nint message, nint data);
-    internal delegate nint WindowProc(nint hwnd, uint message, nuint wParam, nint lParam);
 
     [DllImport("user32.dll")] internal static extern nint SetThreadDpiAwarenessContext(nint context);
     [DllImport("user32.dll")] internal static extern bool IsWindow(nint hwnd);
