@@ -22,6 +22,7 @@ done
 export WINEPREFIX=${WINEPREFIX:-$root/artifacts/wineprefix} WINEDEBUG=${WINEDEBUG:--all}
 out=$root/artifacts
 
+mkdir -p "$WINEPREFIX"
 if [ ! -f "$WINEPREFIX/.windows-$windows" ]; then
   # Wine's virtual desktop, or input never reaches the program's low-level hooks.
   # The first start fills the prefix; Wine Mono and Gecko aren't needed, so it doesn't offer them.
