@@ -10,8 +10,7 @@ using System.Runtime.InteropServices;
 internal sealed class DesktopHover : IDisposable
 {
     private const uint Press = 0x8051, ShiftPress = 0x8052, Release = 0x8053, LeftDown = 0x0201, LeftUp = 0x0202,
-        MouseActivate = 0x0021, Destroy = 0x0002, Close = 0x0010, ShiftHeld = 0x0004;
-    private const uint ExLayered = 0x80000, ExToolWindow = 0x80, ExNoActivate = 0x08000000, Popup = 0x80000000;
+        ShiftHeld = 0x0004;
 
     private readonly nint owner;
     private readonly uint clicksThread;
@@ -72,8 +71,9 @@ internal sealed class DesktopHover : IDisposable
                 Proc = Marshal.GetFunctionPointerForDelegate(procedure), Name = className,
             };
             if (DragSurfaceNative.RegisterClassExW(ref windowClass) != 0)
-                window = DragSurfaceNative.CreateWindowExW(ExLayered | ExToolWindow | ExNoActivate, className, "",
-                    Popup, 0, 0, 1, 1, 0, 0, module, 0);
+                window = DragSurfaceNative.CreateWindowExW(
+                    DragSurfaceNative.ExLayered | DragSurfaceNative.ExToolWindow | DragSurfaceNative.ExNoActivate,
+                    className, "", DragSurfaceNative.WsPopup, 0, 0, 1, 1, 0, 0, module, 0);
             // Alpha 1 keeps the window hit-testable without showing it.
             if (window == 0 || !Win32.SetLayeredWindowAttributes(window, 0, 1, Win32.LWA_ALPHA))
                 failure = new Win32Exception(Marshal.GetLastPInvokeError());
@@ -98,15 +98,15 @@ internal sealed class DesktopHover : IDisposable
             Win32.PostThreadMessage(clicksThread, posted, (nuint)(nint)point.X, point.Y);
             return 0;
         }
-        if (message == MouseActivate) return DragSurfaceNative.MouseActivateNoActivate;
-        if (message == Destroy) { DragSurfaceNative.PostQuitMessage(0); return 0; }
+        if (message == DragSurfaceNative.MouseActivate) return DragSurfaceNative.MouseActivateNoActivate;
+        if (message == DragSurfaceNative.Destroy) { DragSurfaceNative.PostQuitMessage(0); return 0; }
         return DragSurfaceNative.DefWindowProcW(hwnd, message, wParam, lParam);
     }
 
     public void Dispose()
     {
         if (thread is null) return;
-        if (window != 0) DragSurfaceNative.PostMessageW(window, Close, 0, 0);
+        if (window != 0) DragSurfaceNative.PostMessageW(window, DragSurfaceNative.Close, 0, 0);
         thread.Join();
         thread = null;
         window = 0;
