@@ -16,8 +16,8 @@ public sealed class DesktopInputTests
         using var host = new WineHost();
         var (hwnd, pid, _) = host.Window("100 100 640 480");
         var program = host.Program();
-        program.Send($$"""{"id":1,"op":"attach","hwnd":"{{hwnd}}","pid":{{pid}}}""");
-        Assert.True(program.Send($$"""{"id":2,"op":"edit-click-start","hwnd":"{{hwnd}}","pid":{{pid}}}""").GetProperty("started").GetBoolean());
+        program.Send(WineHost.Request(1, "attach", hwnd, pid));
+        Assert.True(program.Send(WineHost.Request(2, "edit-click-start", hwnd, pid)).GetProperty("started").GetBoolean());
 
         var reply = Click(program, "mousemove 300 200 click 1");
         Assert.Equal("""{"sequence":1,"x":300,"y":200}""", reply.GetProperty("click").GetRawText());
@@ -54,9 +54,9 @@ public sealed class DesktopInputTests
         var (hwnd, pid, _) = host.Window("100 100 640 480");
         var program = host.Program();
         Assert.Equal("Desktop edit window is not owned by this application.",
-            program.Send($$"""{"id":1,"op":"edit-click-start","hwnd":"{{hwnd}}","pid":{{pid + 1}}}""").GetProperty("message").GetString());
+            program.Send(WineHost.Request(1, "edit-click-start", hwnd, pid + 1)).GetProperty("message").GetString());
         Assert.Equal("Invalid desktop edit window.",
-            program.Send($$"""{"id":2,"op":"edit-click-start","hwnd":"0","pid":{{pid}}}""").GetProperty("message").GetString());
+            program.Send(WineHost.Request(2, "edit-click-start", "0", pid)).GetProperty("message").GetString());
     }
 
     [WineFact]
@@ -65,7 +65,7 @@ public sealed class DesktopInputTests
         using var host = new WineHost();
         var (hwnd, pid, log) = host.Window("100 100 640 480 borderless clickthrough");
         var program = host.Program();
-        Assert.True(program.Send($$"""{"id":1,"op":"attach-widgets","hwnd":"{{hwnd}}","pid":{{pid}}}""").GetProperty("attached").GetBoolean());
+        Assert.True(program.Send(WineHost.Request(1, "attach-widgets", hwnd, pid)).GetProperty("attached").GetBoolean());
         log.Drain();
         WineHost.Input("mousemove 300 200 click 4");
         Assert.Equal("""{"event":"wheel","delta":120,"x":300,"y":200}""", log.ReadLine());

@@ -3,9 +3,6 @@ using System.Text.Json;
 /// <summary>The default mode, run under Wine with the desktop shell and app-window stand-ins.</summary>
 public sealed class WallpaperProtocolTests
 {
-    static string Request(int id, string op, string hwnd, uint pid, string extra = "") =>
-        $$"""{"id":{{id}},"op":"{{op}}","hwnd":"{{hwnd}}","pid":{{pid}}{{extra}}}""";
-
     static void AssertFailure(JsonElement reply, string message)
     {
         Assert.False(reply.GetProperty("ok").GetBoolean());
@@ -21,7 +18,7 @@ public sealed class WallpaperProtocolTests
         var program = host.Program();
         AssertFailure(program.Send("""{"id":1,"op":"fit"}"""), "Cannot fit a wallpaper without its verified desktop parent.");
 
-        var reply = program.Send(Request(2, "attach", hwnd, pid));
+        var reply = program.Send(WineHost.Request(2, "attach", hwnd, pid));
         Assert.True(reply.GetProperty("attached").GetBoolean());
         Assert.True(reply.GetProperty("available").GetBoolean());
         var placed = WineHost.Inspect(hwnd);
@@ -32,7 +29,7 @@ public sealed class WallpaperProtocolTests
         Assert.Equal("WorkerW", diagnostics.GetProperty("host").GetProperty("cls").GetString());
         Assert.Equal("SHELLDLL_DefView", diagnostics.GetProperty("icons").GetProperty("cls").GetString());
         Assert.True(program.Send("""{"id":4,"op":"fit"}""").GetProperty("attached").GetBoolean());
-        Assert.True(program.Send(Request(5, "attach", hwnd, pid, ""","target":{"x":640,"y":400}""")).GetProperty("attached").GetBoolean());
+        Assert.True(program.Send(WineHost.Request(5, "attach", hwnd, pid, ""","target":{"x":640,"y":400}""")).GetProperty("attached").GetBoolean());
 
         Assert.False(program.Send("""{"id":6,"op":"detach"}""").GetProperty("attached").GetBoolean());
         var restored = WineHost.Inspect(hwnd);
@@ -47,7 +44,7 @@ public sealed class WallpaperProtocolTests
         using var host = new WineHost();
         var (hwnd, pid, _) = host.Window("100 100 640 480");
         var program = host.Program();
-        program.Send(Request(1, "attach", hwnd, pid));
+        program.Send(WineHost.Request(1, "attach", hwnd, pid));
         var status = program.Send("""{"id":2,"op":"status"}""");
         Assert.False(status.GetProperty("fullscreen").GetBoolean());
         Assert.True(status.GetProperty("wallpaperVisible").GetBoolean());
@@ -74,10 +71,10 @@ public sealed class WallpaperProtocolTests
         using var host = new WineHost();
         var (hwnd, pid, _) = host.Window("100 100 400 300");
         var program = host.Program();
-        Assert.True(program.Send(Request(1, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
-        Assert.False(program.Send(Request(2, "zen-visible", hwnd, pid + 1)).GetProperty("wallpaperVisible").GetBoolean());
+        Assert.True(program.Send(WineHost.Request(1, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
+        Assert.False(program.Send(WineHost.Request(2, "zen-visible", hwnd, pid + 1)).GetProperty("wallpaperVisible").GetBoolean());
         host.Window("50 50 600 500");
-        Assert.False(program.Send(Request(3, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
+        Assert.False(program.Send(WineHost.Request(3, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
     }
 
     [WineFact]
@@ -87,7 +84,7 @@ public sealed class WallpaperProtocolTests
         var (hwnd, pid, log) = host.Window("100 100 640 480");
         var program = host.Program();
         AssertFailure(program.Send("""{"id":1,"op":"focus-widget"}"""), "Widget host is not attached.");
-        var reply = program.Send(Request(2, "attach-widgets", hwnd, pid));
+        var reply = program.Send(WineHost.Request(2, "attach-widgets", hwnd, pid));
         Assert.True(reply.GetProperty("attached").GetBoolean());
         Assert.True(reply.GetProperty("legacyWidgets").GetBoolean());
         var placed = WineHost.Inspect(hwnd);
@@ -106,7 +103,7 @@ public sealed class WallpaperProtocolTests
     {
         using var host = new WineHost(windows11: true);
         var (hwnd, pid, _) = host.Window("100 100 640 480");
-        var reply = host.Program().Send(Request(1, "attach-widgets", hwnd, pid));
+        var reply = host.Program().Send(WineHost.Request(1, "attach-widgets", hwnd, pid));
         Assert.True(reply.GetProperty("attached").GetBoolean());
         Assert.False(reply.GetProperty("legacyWidgets").GetBoolean());
         var placed = WineHost.Inspect(hwnd);
@@ -120,7 +117,7 @@ public sealed class WallpaperProtocolTests
     {
         using var host = new WineHost(windows11: true, shell: "raised");
         var (hwnd, pid, _) = host.Window("100 100 640 480");
-        Assert.True(host.Program().Send(Request(1, "attach", hwnd, pid)).GetProperty("attached").GetBoolean());
+        Assert.True(host.Program().Send(WineHost.Request(1, "attach", hwnd, pid)).GetProperty("attached").GetBoolean());
         var placed = WineHost.Inspect(hwnd);
         Assert.Equal("WorkerW", placed.GetProperty("parent").GetString());
         Assert.Equal("Progman", placed.GetProperty("grandparent").GetString());
@@ -132,13 +129,13 @@ public sealed class WallpaperProtocolTests
         using var host = new WineHost(shell: null);
         var (hwnd, pid, _) = host.Window("100 100 640 480");
         var program = host.Program();
-        AssertFailure(program.Send(Request(1, "attach", "0", pid)), "Invalid wallpaper window identity.");
-        AssertFailure(program.Send(Request(2, "attach", "window", pid)), "Invalid wallpaper window identity.");
-        AssertFailure(program.Send(Request(3, "attach", hwnd, pid + 1)), "Wallpaper handle does not belong to the requesting Electron process.");
+        AssertFailure(program.Send(WineHost.Request(1, "attach", "0", pid)), "Invalid wallpaper window identity.");
+        AssertFailure(program.Send(WineHost.Request(2, "attach", "window", pid)), "Invalid wallpaper window identity.");
+        AssertFailure(program.Send(WineHost.Request(3, "attach", hwnd, pid + 1)), "Wallpaper handle does not belong to the requesting Electron process.");
         AssertFailure(program.Send(new string(' ', 4097)), "Request exceeds protocol limit.");
         AssertFailure(program.Send("""{"id":5,"op":"spin"}"""), "Unsupported wallpaper operation.");
         Assert.StartsWith("A compatible Windows desktop wallpaper layer was not found.",
-            program.Send(Request(6, "attach", hwnd, pid)).GetProperty("message").GetString());
+            program.Send(WineHost.Request(6, "attach", hwnd, pid)).GetProperty("message").GetString());
         Assert.True(program.Send("""{"id":7,"op":"status"}""").GetProperty("ok").GetBoolean());
     }
 }

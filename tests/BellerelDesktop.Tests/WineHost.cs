@@ -87,11 +87,15 @@ public sealed class WineHost : IDisposable
     {
         var other = Path.Combine(Artifacts, "stubs", "OtherApplication.exe");
         if (otherApplication && !File.Exists(other)) File.Copy(Path.Combine(Artifacts, "stubs", "DesktopStandIns.exe"), other);
-        var log = otherApplication ? Launch("stubs/OtherApplication.exe", ["window", .. geometry.Split(' ')])
-            : StandIn(["window", .. geometry.Split(' ')]);
+        var log = Launch(otherApplication ? "stubs/OtherApplication.exe" : "stubs/DesktopStandIns.exe",
+            ["window", .. geometry.Split(' ')]);
         var line = log.Json();
         return (line.GetProperty("hwnd").GetString()!, line.GetProperty("pid").GetUInt32(), log);
     }
+
+    /// <summary>A wallpaper-mode request about the app's window.</summary>
+    internal static string Request(int id, string op, string hwnd, uint pid, string extra = "") =>
+        $$"""{"id":{{id}},"op":"{{op}}","hwnd":"{{hwnd}}","pid":{{pid}}{{extra}}}""";
 
     internal static JsonElement Inspect(string hwnd) =>
         JsonDocument.Parse(Run("wine", Path.Combine(Artifacts, "stubs", "DesktopStandIns.exe"), "inspect", hwnd)).RootElement;
