@@ -153,7 +153,7 @@ internal static class LegacyWidgetHostPolicy
         (style & Child) == 0 && (style & Popup) != 0 &&
         (extended & Topmost) == 0;
     internal static nint Anchor(nint previous, bool previousTopmost) =>
-        previous != 0 && !previousTopmost ? previous : new nint(-2); // HWND_BOTTOM
+        previous != 0 && !previousTopmost ? previous : new nint(1); // HWND_BOTTOM
 
     // Windows temporarily minimizes custom Progman children during
     // ShowDesktop. Restore only that transient stack state, without SW_SHOW or,

@@ -527,6 +527,7 @@ internal sealed class WallpaperHost : IDisposable
         long area = Math.Max(0L, (long)miniRect.Right - miniRect.Left) *
             Math.Max(0L, (long)miniRect.Bottom - miniRect.Top);
         long covered = 0;
+        List<FrameRect> above = [];
         if (area == 0) return false;
         var higher = Win32.GetWindow(window, Win32.GW_HWNDPREV);
         for (int count = 0; higher != 0 && count < 64;
@@ -534,11 +535,10 @@ internal sealed class WallpaperHost : IDisposable
         {
             if (!Win32.IsWindowVisible(higher) || !Win32.Uncloaked(higher) ||
                 Win32.IsIconic(higher) || !Win32.GetWindowRect(higher, out var r)) continue;
-            covered += Math.Max(0L, (long)(Math.Min(miniRect.Right, r.Right) -
-                Math.Max(miniRect.Left, r.Left))) * Math.Max(0L,
-                (long)(Math.Min(miniRect.Bottom, r.Bottom) - Math.Max(miniRect.Top, r.Top)));
-            // Overlaps of higher windows are summed, so stacked windows may be counted twice; half
-            // the area or more counts as hidden.
+            above.Add(new(Math.Max(miniRect.Left, r.Left), Math.Max(miniRect.Top, r.Top),
+                Math.Min(miniRect.Right, r.Right), Math.Min(miniRect.Bottom, r.Bottom)));
+            covered = WallpaperExposure.UnionArea(above);
+            // Overlaps of higher windows are counted once; half the area or more counts as hidden.
             if (covered >= area * 0.5) return false;
         }
         // Visible only when the walk reached the top of the z-order; stopping at the 64-window cap

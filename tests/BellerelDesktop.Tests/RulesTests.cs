@@ -103,6 +103,10 @@ public sealed class RulesTests
         Assert.True(exposure.CanResolveCoverage(false));
         Assert.False(exposure.AddWindow(6, Monitor));
 
+        var stacked = new WallpaperExposure(Monitor, 5);
+        Assert.True(stacked.AddWindow(6, new(0, 0, 960, 1080)));
+        Assert.True(stacked.AddWindow(7, new(0, 0, 960, 1080)));
+
         var many = new WallpaperExposure(Monitor, 5);
         for (int i = 0; i < 128; i++) Assert.True(many.AddWindow(6, new(i, 0, i + 1, 1)));
         Assert.False(many.AddWindow(6, new(0, 0, 1, 1)));
@@ -117,7 +121,7 @@ public sealed class RulesTests
         Assert.False(LegacyWidgetHostPolicy.Ordered([new(3, 5, false), new(9, 1, false)], 9, 5));
         Assert.False(LegacyWidgetHostPolicy.Ordered([new(3, 5, true)], 9, 5));
         Assert.Equal(4, LegacyWidgetHostPolicy.Anchor(4, false));
-        Assert.Equal(-2, LegacyWidgetHostPolicy.Anchor(4, true));
+        Assert.Equal(1, LegacyWidgetHostPolicy.Anchor(4, true));
         Assert.False(LegacyWidgetHostPolicy.Enabled(true, false, true));
         Assert.False(LegacyWidgetHostPolicy.Enabled(true, true, false));
         Assert.True(LegacyWidgetHostPolicy.Enabled(true, false, false));

@@ -58,11 +58,18 @@ public sealed class WallpaperProtocolTests
         Assert.StartsWith("Another application covers this monitor", status.GetProperty("reason").GetString());
         cover.Close();
 
-        host.Window("0 0 1280 800 borderless clickthrough", otherApplication: true);
+        var overlay = host.Window("0 0 1280 800 borderless clickthrough", otherApplication: true).Log;
         Thread.Sleep(600);
         status = program.Send("""{"id":4,"op":"status"}""");
         Assert.False(status.GetProperty("fullscreen").GetBoolean());
         Assert.True(status.GetProperty("wallpaperVisible").GetBoolean());
+        overlay.Close();
+
+        // 12% shows between the grid's sample columns 80 and 240; a window stacked on others counts once.
+        foreach (var geometry in new[] { "0 0 81 800", "240 0 1040 800", "240 0 240 800" })
+            host.Window(geometry + " borderless", otherApplication: true);
+        Thread.Sleep(600);
+        Assert.True(program.Send("""{"id":5,"op":"status"}""").GetProperty("wallpaperVisible").GetBoolean());
     }
 
     [WineFact]
@@ -73,8 +80,11 @@ public sealed class WallpaperProtocolTests
         var program = host.Program();
         Assert.True(program.Send(WineHost.Request(1, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
         Assert.False(program.Send(WineHost.Request(2, "zen-visible", hwnd, pid + 1)).GetProperty("wallpaperVisible").GetBoolean());
+        host.Window("100 100 140 300 borderless");
+        host.Window("100 100 140 300 borderless");
+        Assert.True(program.Send(WineHost.Request(3, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
         host.Window("50 50 600 500");
-        Assert.False(program.Send(WineHost.Request(3, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
+        Assert.False(program.Send(WineHost.Request(4, "zen-visible", hwnd, pid)).GetProperty("wallpaperVisible").GetBoolean());
     }
 
     [WineFact]

@@ -9,6 +9,7 @@ internal sealed class WallpaperExposure(FrameRect monitor, uint ownerPid)
     private readonly long area = Math.Max(0, (long)monitor.Right - monitor.Left)
         * Math.Max(0, (long)monitor.Bottom - monitor.Top);
     private long covered;
+    private readonly List<FrameRect> coverings = [];
     private int localWindows;
     private bool unknown;
     internal bool Unknown => unknown;
@@ -42,8 +43,29 @@ internal sealed class WallpaperExposure(FrameRect monitor, uint ownerPid)
         if (width == 0 || height == 0) return Visible;
         // Past 128 overlapping windows the total becomes unknown and enumeration stops.
         if (++localWindows > 128) { unknown = true; return false; }
-        // Overlaps between windows are added twice, so covered can exceed the true covered area.
-        covered += width * height;
+        // Overlaps between windows are counted once.
+        coverings.Add(new(Math.Max(monitor.Left, bounds.Left), Math.Max(monitor.Top, bounds.Top),
+            Math.Min(monitor.Right, bounds.Right), Math.Min(monitor.Bottom, bounds.Bottom)));
+        covered = UnionArea(coverings);
         return Visible;
+    }
+    /// <summary>
+    /// The area the rectangles cover together: each column between two vertical edges adds the
+    /// merged heights of the rectangles spanning it. Empty or inverted rectangles add nothing.
+    /// </summary>
+    internal static long UnionArea(IReadOnlyList<FrameRect> rectangles)
+    {
+        long total = 0;
+        var edges = rectangles.SelectMany(r => new[] { r.Left, r.Right }).Distinct().Order().ToList();
+        for (int i = 0; i + 1 < edges.Count; i++)
+        {
+            long reached = long.MinValue;
+            foreach (var r in rectangles.Where(r => r.Left <= edges[i] && edges[i + 1] <= r.Right).OrderBy(r => r.Top))
+            {
+                total += ((long)edges[i + 1] - edges[i]) * Math.Max(0, r.Bottom - Math.Max(r.Top, reached));
+                reached = Math.Max(reached, r.Bottom);
+            }
+        }
+        return total;
     }
 }
