@@ -450,7 +450,7 @@ internal sealed class WallpaperHost : IDisposable
                 processImages.TryGetValue(pid, out var image)
                     ? image
                     : processImages[pid] = Win32.ProcessImagePath(pid));
-        var complete = Win32.EnumWindows((h, _) =>
+        var complete = Win32.EnumWindows((h, lParam) =>
         {
             // Reaching the desktop layer in z-order ends the scan; windows below it cannot cover
             // the wallpaper.

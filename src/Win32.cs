@@ -38,9 +38,7 @@ internal static class Win32
     [DllImport("user32.dll")] internal static extern bool IsWindow(nint hwnd);
     [DllImport("user32.dll")] internal static extern bool IsWindowVisible(nint hwnd);
     [DllImport("user32.dll")] internal static extern bool IsIconic(nint hwnd);
-    // WallpaperVisible's EnumWindows callback passes its nint lParam (named _) for the outputs it
-    // doesn't read: the colour key and the region box.
-    [DllImport("user32.dll")] internal static extern bool GetLayeredWindowAttributes(nint hwnd, out nint key, out byte alpha, out uint flags);
+    [DllImport("user32.dll")] internal static extern bool GetLayeredWindowAttributes(nint hwnd, out uint key, out byte alpha, out uint flags);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
     [DllImport("user32.dll", SetLastError = true)] internal static extern nint GetWindowLongPtr(nint hwnd, int index);
     [DllImport("user32.dll", SetLastError = true)] internal static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
@@ -70,7 +68,7 @@ internal static class Win32
     [DllImport("user32.dll")] internal static extern int MapWindowPoints(nint from, nint to, ref Point point, uint count);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int width, int height, uint flags);
     [DllImport("user32.dll")] internal static extern bool RedrawWindow(nint hwnd, nint rect, nint region, uint flags);
-    [DllImport("user32.dll", EntryPoint = "GetWindowRgnBox")] static extern int WindowRegionBox(nint hwnd, out Rect rect);
+    [DllImport("user32.dll")] internal static extern int GetWindowRgnBox(nint hwnd, out Rect rect);
     [DllImport("user32.dll")] internal static extern nint WindowFromPoint(Point point);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(nint hwnd, StringBuilder name, int count);
     [DllImport("user32.dll", SetLastError = true)] static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
@@ -88,13 +86,6 @@ internal static class Win32
     [DllImport("user32.dll")] internal static extern bool PostThreadMessage(uint thread, uint message, nuint wParam, nint lParam);
     [DllImport("user32.dll")] internal static extern bool PostMessage(nint hwnd, uint message, nuint wParam, nint lParam);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] internal static extern nint GetModuleHandle(string? name);
-
-    /// <summary>The window region's type (0 error, 1 null, 2 simple, 3 complex); the box is dropped.</summary>
-    internal static int GetWindowRgnBox(nint hwnd, out nint unused)
-    {
-        unused = 0;
-        return WindowRegionBox(hwnd, out _);
-    }
 
     internal static string Class(nint hwnd)
     {
