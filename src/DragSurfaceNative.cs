@@ -13,7 +13,7 @@ internal static class DragSurfaceNative
     internal const uint ShowFlags = 0x0001 | 0x0002 | 0x0010 | 0x0040;
     /// <summary>ULW_ALPHA.</summary>
     internal const uint Alpha = 2;
-    internal const int PixelFormat32ppargb = 0xE200B, UnitPixel = 2, PixelOffsetHalf = 4;
+    internal const int PixelFormat32bppPARGB = 0xE200B, UnitPixel = 2, PixelOffsetHalf = 4;
 
     internal delegate nint WindowProc(nint window, uint message, nuint wParam, nint lParam);
 

@@ -64,12 +64,12 @@ internal static class LegacyWidgetHost
         nint current = Win32.GetWindow(window, GwHwndNext);
         for (int i = 0; current != 0 && i < 256; i++, current = Win32.GetWindow(current, GwHwndNext))
         {
-            Win32.GetWindowThreadProcessId(current, out uint pid2);
+            Win32.GetWindowThreadProcessId(current, out uint siblingPid);
             bool registered = GetProp(current, Property) == desktop;
-            below.Add(new(current, pid2, registered));
+            below.Add(new(current, siblingPid, registered));
             // The walk is bounded and stops at the desktop or at the first window
             // that is not one of this host's registered same-process widgets.
-            if (current == desktop || !registered || pid2 != pid) break;
+            if (current == desktop || !registered || siblingPid != pid) break;
         }
         return LegacyWidgetHostPolicy.Ordered(below, desktop, pid);
     }

@@ -251,7 +251,7 @@ internal sealed class NativeDragSurface : IDisposable
         DragSurfaceNative.ShowWindow(hwnd, DragSurfaceNative.Hide);
         token = null;
         shown = prepared = visible = false;
-        foreach (var value in artwork.Values) value.Item1.Dispose();
+        foreach (var value in artwork.Values) value.Sprite.Dispose();
         artwork.Clear();
         canvas?.Dispose();
         canvas = null;
@@ -302,7 +302,7 @@ internal sealed class NativeDragSurface : IDisposable
                 // width*height*4.
                 if (pixels != null) Marshal.Copy(pixels, 0, bits, pixels.Length);
                 Check(DragSurfaceNative.GdipCreateBitmapFromScan0(width, height, width * 4,
-                    DragSurfaceNative.PixelFormat32ppargb, bits, out Image));
+                    DragSurfaceNative.PixelFormat32bppPARGB, bits, out Image));
                 // Only the canvas, created without pixels, gets a Graphics context.
                 if (pixels == null)
                     Check(DragSurfaceNative.GdipGetImageGraphicsContext(Image, out Graphics));
