@@ -326,7 +326,7 @@ internal sealed class DesktopEditClicks : IDisposable
                 bool control = GetAsyncKeyState(0x11) < 0;
                 // Allowed keys go straight to the next hook before any cancel or desktop-focus
                 // test.
-                if (AllowShortcut((uint)key.key, key.flags, windows, control))
+                if (AllowShortcut(key.key, key.flags, windows, control))
                     return CallNextHookEx(0, code, message, data);
                 // Escape while a gesture is captured cancels it and is swallowed; the cancel point
                 // is zeroed because it carries no position.

@@ -62,8 +62,8 @@ internal class Program
                         wheel.Stop();
                         int? x = null, y = null;
                         if (root.TryGetProperty("target", out var target)) { x = target.GetProperty("x").GetInt32(); y = target.GetProperty("y").GetInt32(); }
-                        wallpaper.Attach(root.GetProperty("hwnd").GetString() ?? "", root.GetProperty("pid").GetUInt32(), x, y, root.GetProperty("op").GetString() == "attach-widgets");
-                        if (root.GetProperty("op").GetString() == "attach-widgets")
+                        wallpaper.Attach(root.GetProperty("hwnd").GetString() ?? "", root.GetProperty("pid").GetUInt32(), x, y, operation == "attach-widgets");
+                        if (operation == "attach-widgets")
                         {
                             wheel.Start(root.GetProperty("hwnd").GetString() ?? "", root.GetProperty("pid").GetUInt32());
                         }

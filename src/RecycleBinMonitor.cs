@@ -231,7 +231,7 @@ sealed class RecycleBinWatcher : IDisposable
                 Publish(checked((int)wParam));
                 return 0;
             }
-            if (message == Timer && (nint)wParam == 1)
+            if (message == Timer && wParam == 1)
             {
                 KillTimer(hwnd, 1);
                 pending = false;
