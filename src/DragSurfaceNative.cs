@@ -9,8 +9,7 @@ internal static class DragSurfaceNative
     internal const uint ExToolWindow = 0x80, ExLayered = 0x80000, ExTransparent = 0x20, ExNoActivate = 0x08000000,
         WsPopup = 0x80000000;
     internal const int Hide = 0;
-    /// <summary>SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW.</summary>
-    internal const uint ShowFlags = 0x0001 | 0x0002 | 0x0010 | 0x0040;
+    internal const uint ShowFlags = Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE | Win32.SWP_SHOWWINDOW;
     /// <summary>ULW_ALPHA.</summary>
     internal const uint Alpha = 2;
     internal const int PixelFormat32bppPARGB = 0xE200B, UnitPixel = 2, PixelOffsetHalf = 4;
