@@ -29,12 +29,12 @@ internal sealed class DesktopWheel : IDisposable
         {
             threadId = Win32.GetCurrentThreadId();
             // Creates the thread's message queue so Stop's WM_QUIT always arrives.
-            Win32.PeekMessage(out _, 0, 0, 0, 0);
-            nint hook = Win32.SetWindowsHookEx(MouseLowLevel, callback, Win32.GetModuleHandle(null), 0);
+            DragSurfaceNative.PeekMessageW(out _, 0, 0, 0, 0);
+            nint hook = Win32.SetWindowsHookEx(MouseLowLevel, callback, DragSurfaceNative.GetModuleHandleW(null), 0);
             if (hook == 0) failure = new Win32Exception(Marshal.GetLastPInvokeError());
             ready.Set();
             if (hook == 0) return;
-            try { while (Win32.GetMessage(out var message, 0, 0, 0) > 0) Win32.DispatchMessage(ref message); }
+            try { while (DragSurfaceNative.GetMessageW(out var message, 0, 0, 0) > 0) DragSurfaceNative.DispatchMessageW(ref message); }
             finally { Win32.UnhookWindowsHookEx(hook); }
         }) { IsBackground = true, Name = "Bellerel desktop wheel" };
         thread.Start();
@@ -71,7 +71,7 @@ internal sealed class DesktopWheel : IDisposable
                     // lParam packs the screen point.
                     nuint wParam = (nuint)(value.mouseData & 0xFFFF0000);
                     nint lParam = (nint)(uint)((value.point.X & 0xFFFF) | (value.point.Y << 16));
-                    Win32.PostMessage(widget, (uint)message, wParam, lParam);
+                    DragSurfaceNative.PostMessageW(widget, (uint)message, wParam, lParam);
                 }
             }
         }

@@ -1,6 +1,9 @@
 using System.Runtime.InteropServices;
 
-/// <summary>The user32, gdi32 and GDI+ calls, structs and constants of the drag overlay.</summary>
+/// <summary>
+/// The user32, gdi32 and GDI+ calls, structs and constants of the drag overlay; the desktop hover
+/// window and the wheel thread share its window and message-loop calls.
+/// </summary>
 internal static class DragSurfaceNative
 {
     internal const uint RequestReady = 0x8001, Close = 0x0010, Destroy = 0x0002, MouseActivate = 0x0021,
@@ -51,6 +54,7 @@ internal static class DragSurfaceNative
         int height, nint parent, nint menu, nint instance, nint param);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool PostMessageW(nint hwnd, uint message, nuint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern int GetMessageW(out Message message, nint hwnd, uint min, uint max);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool PeekMessageW(out Message message, nint hwnd, uint min, uint max, uint remove);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern nint DispatchMessageW(ref Message message);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern nint DefWindowProcW(nint hwnd, uint message, nuint wParam, nint lParam);
     [DllImport("user32.dll")] internal static extern bool DestroyWindow(nint hwnd);

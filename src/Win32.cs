@@ -24,12 +24,6 @@ internal static class Win32
     [StructLayout(LayoutKind.Sequential)] internal struct Rect { public int Left, Top, Right, Bottom; }
     [StructLayout(LayoutKind.Sequential)]
     internal struct MonitorInfo { public uint Size; public Rect Monitor, Work; public uint Flags; }
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct Message
-    {
-        public nint Window; public uint Id; public nuint WParam; public nint LParam;
-        public uint Time; public Point Point; public uint Private;
-    }
 
     internal delegate bool EnumWindowsProc(nint hwnd, nint lParam);
     internal delegate nint HookProc(int code, nint message, nint data);
@@ -80,12 +74,7 @@ internal static class Win32
     [DllImport("user32.dll", SetLastError = true)] internal static extern nint SetWindowsHookEx(int id, HookProc hook, nint module, uint thread);
     [DllImport("user32.dll")] internal static extern bool UnhookWindowsHookEx(nint hook);
     [DllImport("user32.dll")] internal static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);
-    [DllImport("user32.dll")] internal static extern int GetMessage(out Message message, nint hwnd, uint min, uint max);
-    [DllImport("user32.dll")] internal static extern bool PeekMessage(out Message message, nint hwnd, uint min, uint max, uint remove);
-    [DllImport("user32.dll")] internal static extern nint DispatchMessage(ref Message message);
     [DllImport("user32.dll")] internal static extern bool PostThreadMessage(uint thread, uint message, nuint wParam, nint lParam);
-    [DllImport("user32.dll")] internal static extern bool PostMessage(nint hwnd, uint message, nuint wParam, nint lParam);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] internal static extern nint GetModuleHandle(string? name);
 
     internal static string Class(nint hwnd)
     {
